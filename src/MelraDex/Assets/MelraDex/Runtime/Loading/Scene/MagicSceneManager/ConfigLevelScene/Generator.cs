@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace Magic.SceneManagement
+{
+    [System.Serializable]
+    public class Generator : LevelDatabase.ContainerEntry
+    {
+        public Generator(string guid) : base(guid)
+        {
+        }
+
+        internal override int GetTypeID()
+        {
+            return 3;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Magic.SceneManagement
+{
+    public interface ILevelBag
+    {
+        public ICollection<SceneReference> GetScenesReferences(List<object> issues = null);
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Magic.SceneManagement
+{
+    public interface ISceneDescriptor
+    {
+        public SceneReference SceneReference { get; }
+    }
+}

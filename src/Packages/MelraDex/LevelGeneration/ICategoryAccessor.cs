@@ -1,0 +1,4 @@
+public interface ICategoryAccessor
+{
+    int GetCategory();
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Magic.Packages.MelraDex.Runtime
+{
+    public interface IAddressableHolder
+    {
+        public IEnumerable<AddressableEntry> GetAddressableAssets();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections;
+
+public interface IPreLoadable
+{
+    void Preload();
+    IEnumerator PreloadAsync();
+    void DoUnload();
+    bool LoadAtStart();
+}

@@ -1,0 +1,7 @@
+namespace Magic.Packages.MelraDex.Runtime.Loading
+{
+    public interface IConditionnalPool
+    {
+        bool CanBePooled { get; }
+    }
+}

@@ -1,0 +1,4 @@
+public interface ISliceable
+{
+    void OnSliceFirstPass();
+}

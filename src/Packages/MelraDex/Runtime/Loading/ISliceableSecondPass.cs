@@ -1,0 +1,4 @@
+public interface ISliceableSecondPass
+{
+    void OnSliceSecondPass();
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Magic.Packages.MelraDex
+{
+    public class PrefabHolder : MonoBehaviour
+    {
+    }
+}

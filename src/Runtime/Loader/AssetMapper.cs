@@ -1,0 +1,121 @@
+using Magic.PackageManagement;
+using Magic.Packages.MagicDebug;
+using Magic.Packages.MagicDebug.MagicAttributes;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Magic.Packages.MelraDex.Runtime.Loading
+{
+    public class AssetMapper : SingletonScriptableObject<AssetMapper>, IScannableResourceMap, ISerializationCallbackReceiver
+    {
+        [SerializeField]
+        // Mapping of an asset to its asset dependencies.
+        protected SerializedMagicAssetMap map = new SerializedMagicAssetMap();
+        
+        List<MagicAsset> emptyList = new List<MagicAsset>();
+        static List<MagicAsset> EMPTY_LIST = new List<MagicAsset>();
+
+        public void OnInspect(MagicAsset asset)
+        {
+
+        }
+
+        public List<MagicAsset> GetResourceForAsset(MagicAsset asset)
+        {
+            if (map.TryGetValue(asset, out var list))
+            {
+                return list.ToList();
+            }
+            return EMPTY_LIST;
+        }
+        public List<MagicAsset> GetResourceForAsset(string guid)
+        {
+            List<MagicAsset> res = null;
+            try
+            {
+                res = map.FirstOrDefault(entry => entry.Key.Guid == guid).Value;
+            }
+            catch
+            {
+                return EMPTY_LIST;
+            }
+            return res;
+        }
+
+
+        private bool FixBrokenEntryKey(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
+        {
+            bool modified = false;
+
+            return modified;
+        }
+
+        private bool FixBrokenEntryContent(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
+        {
+            bool modified = false;
+
+            return modified;
+        }
+
+        private bool UpdateEntry(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
+        {
+            bool modified = false;
+
+            return modified;
+        }
+
+
+        public bool OnFixContent(EResourceMapFixType fixType, List<string> issues)
+        {
+            bool didFix = false;
+
+            foreach (var item in map.ToList())
+            {
+                if ((fixType & EResourceMapFixType.BrokenDependencies) > 0 && FixBrokenEntryKey(item, issues))
+                {
+                    didFix = true;
+                }
+                else if ((fixType & EResourceMapFixType.ID_Migration) > 0 && UpdateEntry(item, issues))
+                {
+                    didFix = true;
+                }
+                else if ((fixType & EResourceMapFixType.BrokenDependencies) > 0)
+                {
+                    if (FixBrokenEntryContent(item, issues))
+                        didFix = true;
+                }
+            }
+
+            return didFix;
+        }
+
+
+        public void OnScan(MagicAsset asset)
+        {
+        }
+
+
+        #region ISerializationCallbackReceiver implementation
+        public void OnBeforeSerialize()
+        {
+            map.OnBeforeSerialize();
+        }
+
+        public void OnAfterDeserialize()
+        {
+            map.OnAfterDeserialize();
+        }
+        #endregion
+
+        public void OnDelete(MagicAsset asset)
+        {
+            if (map.TryGetValue(asset, out var list))
+            {
+                map.Remove(asset);
+                Debug.Log($"AssetMapper - " + asset.ToString() + " removed");
+            }
+        }
+    }
+}
