@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Magic.Addressables;
 using Magic.Helpers;
 using UnityEngine;
 namespace Magic.Packages.MelraDex.Runtime.Loading
@@ -38,7 +37,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         }
 
 
-        public static (UnityEngine.GameObject, PooledObject) InstantiateAtPos(MagicAsset reference,
+        public static (UnityEngine.GameObject go, PooledObject pooledComponent) InstantiateAtPos(MagicAsset reference,
             Vector3 position, Quaternion rotation, Transform parent = null)
         {
             if (!reference.RuntimeKeyIsValid())
@@ -170,7 +169,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             }
             catch (Exception e)
             {
-                MagicDebug.DebugLogError(e.StackTrace);
+                Magic.Helpers.MagicDebug.DebugLogError(e.StackTrace);
                 //ignored
 
             }
@@ -601,7 +600,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
             if (checkDependencies && AssetMapper.Instance != null)
             {
-                var allAssetJoined = Magic.Addressables.AssetMapper.Instance.GetResourceForAsset(reference);
+                var allAssetJoined = AssetMapper.Instance.GetResourceForAsset(reference);
                 for (int i = 0; i < allAssetJoined.Count; i++)
                 {
                     if (allAssetJoined[i] == reference)

@@ -1,5 +1,4 @@
 using Magic.Helpers;
-using Magic.PackageManagement;
 using UnityEngine;
 
 namespace Magic.Packages.MelraDex

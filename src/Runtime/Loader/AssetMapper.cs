@@ -1,6 +1,4 @@
-using Magic.PackageManagement;
 using Magic.Packages.MagicDebug;
-using Magic.Packages.MagicDebug.MagicAttributes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -153,20 +153,21 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             }
         }
 
-        public void LoadSingle(MagicAsset data, bool force = false, Action callBack = null, bool addToUnloadList = true)
+        public bool LoadSingle(MagicAsset data, bool chargeInstance = false, Action callBack = null, bool addToUnloadList = true)
         {
             if(LoadSchedulerNotifier.isUnloading)
-                return;
+                return false;
             PrepoolData prepool = PoolingReference.GetPrepoolInfo(data);
             if (prepool != null)
             {
                 prepool.prefab = data;
-                PrePool(prepool, callBack, force);
+                PrePool(prepool, callBack, chargeInstance);
                 if (addToUnloadList)
                 {
                     ToUnloadNextUnloadAll.AddUniqueList(prepool);
                 }
             }
+            return prepool != null;
         }
 
         public void InstantiateManually(MagicAsset asset, Action<GameObject> loadedCallback)

@@ -1,9 +1,7 @@
-using MDS;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Magic.Debug;
 using Magic.Helpers;
 using Magic.SceneManagement;
 using Sirenix.OdinInspector;
@@ -18,7 +16,7 @@ using UnityEngine.UIElements;
 using Magic.Packages.MelraDex;
 using Magic.Packages.MelraDex.Runtime.Loading;
 using SceneManager = UnityEngine.SceneManagement.SceneManager;
-namespace Magic.Cinema
+namespace Magic.Packages.MelraDex.Runtime.Loading
 {
     [HelpURL("https://wiki.example/spaces/TOOL/pages/240746570/Magic+Loading")]
     public class LoadScheduler : SingletonNoEdit<LoadScheduler>

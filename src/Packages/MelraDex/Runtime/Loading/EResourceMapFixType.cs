@@ -6,6 +6,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         Update = 2,
         Complete = 3,
         Recreate = 4,
-        Custom = 5
+        Custom = 5,
+        BrokenDependencies = 8,
+        ID_Migration = 16
     }
 }

@@ -5,6 +5,7 @@ using Debug = UnityEngine.Debug;
 using UnityEngine;
 using System.Linq;
 using Magic.Helpers;
+using Magic.Packages.MelraDex.Runtime.Loading;
 using UnityEngine.Profiling;
 using System;
 
