@@ -213,12 +213,13 @@ namespace UnityEngine
             switch (target)
             {
                 case GameObject go:
+                    go.destroyed = true;
                     foreach (var child in go.transform.children.ToList()) DestroyNow(child.gameObject);
                     foreach (var component in go.components.ToList()) DestroyNow(component);
                     if (go.transform.parent != null) go.transform.parent.children.Remove(go.transform);
                     else go.sceneData?.roots.Remove(go);
                     break;
-                case Transform transform:
+                case Transform transform when !transform.gameObject.destroyed:
                     DestroyNow(transform.gameObject);
                     return;
                 case Component component:

@@ -34,6 +34,10 @@ namespace UnityEngine
         public static void Start()
         {
             SynchronizationContext.SetSynchronizationContext(EngineSynchronizationContext.Instance);
+            // Timers (Task.Delay) post their continuations from the thread pool: keep it from starving when the
+            // host itself runs on a pool thread, as a test does.
+            ThreadPool.GetMinThreads(out int workers, out int ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 16), ports);
             SceneManager.LoadScene(0, LoadSceneMode.Single);
             Step();
             var methods = AppDomain.CurrentDomain.GetAssemblies()
@@ -58,6 +62,7 @@ namespace UnityEngine
             {
                 if (condition()) return true;
                 Step();
+                if (i % 100 == 99) Thread.Sleep(1); // lets timers (Task.Delay) post their continuations
             }
             return condition();
         }

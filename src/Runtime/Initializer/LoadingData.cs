@@ -111,6 +111,7 @@ namespace Magic.Packages.MelraDex
                 + " Complete  Player spawn duration  : " + (currentTime - timeSceneLoadFinished) + " \n"
                 + "--------------------------------------- \n"
                 + " TOTAL LOAD DURATION : " + (currentTime - timeLoadStarted) + " \n";
+                Debug.Log(infos);
 
             }, ()=>timeSceneLoadFinished!=0));
         }

@@ -17,7 +17,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         public void OnInspect(MagicAsset asset)
         {
-
+            Debug.Log($"AssetMapper - " + asset.ToString() + " depends on " + string.Join(", ", GetResourceForAsset(asset)));
         }
 
         public List<MagicAsset> GetResourceForAsset(MagicAsset asset)
@@ -46,21 +46,35 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         private bool FixBrokenEntryKey(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
         {
             bool modified = false;
-
+            if (!entry.Key.RuntimeKeyIsValid())
+            {
+                OnDelete(entry.Key);
+                issues.Add($"AssetMapper - " + entry.Key.ToString() + " has no valid runtime key, entry removed");
+                modified = true;
+            }
             return modified;
         }
 
         private bool FixBrokenEntryContent(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
         {
             bool modified = false;
-
+            foreach (var dependency in entry.Value.Where(dependency => !dependency.RuntimeKeyIsValid()).ToList())
+            {
+                entry.Value.Remove(dependency);
+                issues.Add($"AssetMapper - " + entry.Key.ToString() + " : dependency " + dependency.ToString() + " has no valid runtime key, removed");
+                modified = true;
+            }
             return modified;
         }
 
         private bool UpdateEntry(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
         {
             bool modified = false;
-
+            if (entry.Key.Asset != null)
+            {
+                OnScan(entry.Key);
+                modified = !new HashSet<MagicAsset>(map[entry.Key]).SetEquals(entry.Value);
+            }
             return modified;
         }
 
@@ -92,6 +106,26 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         public void OnScan(MagicAsset asset)
         {
+            GameObject gameObject = asset.Asset as GameObject;
+            if (gameObject == null)
+            {
+                return;
+            }
+
+            List<MagicAsset> dependencies = new List<MagicAsset> { asset };
+            foreach (var spawner in gameObject.GetComponentsInChildren<IStaticSpawner>(true))
+            {
+                dependencies.AddRange(spawner.ToSpawn);
+            }
+            foreach (var holder in gameObject.GetComponentsInChildren<IDynamicReferenceHolder>(true))
+            {
+                dependencies.AddRange(holder.GetDynamicReferences());
+            }
+            foreach (var referencer in gameObject.GetComponentsInChildren<ICustomDeepReferencer>(true))
+            {
+                dependencies.AddRange(referencer.GetMagicAssetsDependencies());
+            }
+            map[asset] = dependencies.Distinct().ToList();
         }
 
 

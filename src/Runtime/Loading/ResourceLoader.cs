@@ -460,6 +460,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                     {
                         foreach (MagicAsset m in SingletonScriptableObject<AssetMapper>.Instance.GetResourceForAsset(reference.prefab))
                         {
+                            if (m == reference.prefab)
+                                continue; //avoid loop
                             string guid = m.Guid;
                             if (!ResourceManager.References.TryGetValue(guid, out var val))
                             {
@@ -814,6 +816,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 foreach (MagicAsset m in SingletonScriptableObject<AssetMapper>.Instance.GetResourceForAsset(poolInfo.prefab))
                 {
+                    if (m == poolInfo.prefab)
+                        continue; //avoid loop
                     string guid1 = m.Guid;
                     if (ResourceManager.References.TryGetValue(guid1, out var val))
                     {

@@ -144,6 +144,10 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         {
             OnStartUpDone?.Invoke();
         }
+        internal static void NotifyAddressablesReady()
+        {
+            OnAddressablesReady?.Invoke();
+        }
         internal static void NotifyUnloadingEnded()
         {
             OnUnloadEnd?.Invoke();

@@ -53,6 +53,7 @@ public class DebugMenuLoader : MonoBehaviour
     private void Start()
     {
         closeButton = transform.GetComponentInChildren<Button>();
+        commandHolders = new List<ICommandHolder>(GetComponentsInChildren<ICommandHolder>(true));
         if (hideDebugMenuInFinal)
         {
             Deactivate();

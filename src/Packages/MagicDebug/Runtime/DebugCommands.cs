@@ -113,7 +113,7 @@ namespace Magic.Packages.Melradex.Runtime.Debug
                 }
             }
 
-            Room sceneToLoad = LevelDatabase.GetRoom(sceneName);
+            Room sceneToLoad = LevelDatabase.GetRoomByName(sceneName);
             if (sceneToLoad != null)
             {
                 if (unloadRest == false)
@@ -144,7 +144,7 @@ namespace Magic.Packages.Melradex.Runtime.Debug
                 return;
             }
 
-            Room sceneToUnload = LevelDatabase.GetRoom(args[0]);
+            Room sceneToUnload = LevelDatabase.GetRoomByName(args[0]);
             if (sceneToUnload != null)
             {
                 LoadScheduler.UnloadScene(sceneToUnload.levelDescriptor);
@@ -323,7 +323,7 @@ namespace Magic.Packages.Melradex.Runtime.Debug
                 Console.Log("Invalid command, check that you passed a valid bool as argument", true);
             }
         }
-        [Command("toggleVerboseLoading", "Toggle loading of scenes as async or not. Second param should be either 'true' or 'false' (whithout '' )", true)]
+        [Command("toggleAsyncSceneLoading", "Toggle loading of scenes as async or not. Second param should be either 'true' or 'false' (whithout '' )", true)]
         public static void ToggleSyncLoad(string[] args)
         {
             if (args.Length > 0 && bool.TryParse(args[0], out bool asyncLoad))

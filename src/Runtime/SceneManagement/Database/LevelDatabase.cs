@@ -546,7 +546,7 @@ namespace Magic.SceneManagement
             }
 
             public SerializedReference(AssetEntry entry)
-            { }
+            { key = entry.Guid + ":" + entry.GetTypeID(); }
             
         }
 
@@ -561,6 +561,7 @@ namespace Magic.SceneManagement
             internal void Serialize()
             {
                 int i = 0;
+                serializedContent = new SerializedReference[Count];
 
                 try
                 {

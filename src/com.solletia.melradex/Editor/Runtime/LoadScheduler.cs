@@ -117,6 +117,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         private void InitDone(AsyncOperationHandle<UnityEngine.AddressableAssets.ResourceLocators.IResourceLocator> obj)
         {
             var verbose = LoadingSettings.Verbose;
+            LoadSchedulerNotifier.NotifyAddressablesReady();
             MagicSlicer.ExecuteWhenPossible(WaitForToolsAndStartEvent(), 0);
         }
 
@@ -139,7 +140,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         IEnumerator StartUpLoad()
         {
-            if (!LoadingSettings.AutoCreateDefaultPools)
+            if (!LoadingSettings.AutoCreateDefaultPools && !LoadSchedulerNotifier.StartupDone)
             {
                 StartupDone();
                 yield break;
@@ -161,7 +162,10 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 SingletonNoEdit<ResourceLoader>.singleton.PrePool(prepool, null, false, null, true);
             }
-            StartupDone();
+            if (!LoadSchedulerNotifier.StartupDone)
+            {
+                StartupDone();
+            }
         }
 
         public bool CanBeUnloaded(PrepoolData data)
@@ -353,13 +357,13 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
             var scenes = new List<LevelDescriptor> { scene };
-            LoadScenes(scenes, callback, mode);
+            LoadScenes(scenes, false, Vector3.zero, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadScene(LevelDescriptor scene, Vector3 offset, Action<List<Scene>> callback = null, LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
             var scenes = new List<LevelDescriptor> { scene };
-            LoadScenes(scenes, offset, callback, mode);
+            LoadScenes(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadScene(SceneDescriptor scene, Action<List<Scene>> callback = null,
@@ -367,14 +371,14 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         {
             var ld = LevelDatabase.GetDescriptor<LevelDescriptor>(scene);
             var scenes = new List<LevelDescriptor> { ld };
-            LoadScenes(scenes, callback, mode);
+            LoadScenes(scenes, false, Vector3.zero, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadScene(SceneDescriptor scene, Vector3 offset, Action<List<Scene>> callback = null, LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
             var ld = LevelDatabase.GetDescriptor<LevelDescriptor>(scene);
             var scenes = new List<LevelDescriptor> { ld };
-            LoadScenes(scenes, offset, callback, mode);
+            LoadScenes(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadScene(string sceneGuid, Action<List<Scene>> callback = null,
@@ -409,14 +413,14 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         {
             var room = LevelDatabase.GetRoomByName(sceneName);
             var scenes = new List<LevelDescriptor> { room.levelDescriptor };
-            LoadScenes(scenes: scenes, callback, mode);
+            LoadScenes(scenes, false, Vector3.zero, callback, mode);
         }
 
         public static void LoadScenes(List<LevelDescriptor> scenes, Action<List<Scene>> callback = null,
             LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
             var sc = LoadScheduler.singletonNoGet;
-            sc.StartLoad(scenes, false, Vector3.zero, callback, mode, spawnerIDs);
+            sc.StartLoad(scenes, false, Vector3.zero, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadScenes(List<LevelDescriptor> scenes, Vector3 offset, Action<List<Scene>> callback = null,
@@ -548,6 +552,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                         i--;
                         continue;
                     }
+                    if (!levels.Contains(loadedSceneRef[i].ld))
+                        continue;
                     yield return Addressables.UnloadSceneAsync(loadedSceneRef[i].instance, true);
                     ResourceLoader.singleton.Unload(PoolingReference.GetPrepoolForScene(loadedSceneRef[i].ld), null, true);
                     ResourceLoader.singleton.Unload(PoolingReference.GetDynamicPrepoolForScene(loadedSceneRef[i].ld), null, true);
@@ -886,7 +892,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode loadMode)
         {
-
+            MoveAllRootObject(scene);
         }
 
         public void MoveAllRootObject(Scene scene)

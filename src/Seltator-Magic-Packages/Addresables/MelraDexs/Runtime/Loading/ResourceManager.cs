@@ -94,9 +94,10 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         {
             bool removeRef = false;
 
-            int index = currentlyLoaded.FindIndex(r => r.reference == preLoadData);
+            int index = currentlyLoaded.FindIndex(r => r.reference.prefab == preLoadData.prefab);
             if(index >= 0)
             {
+                preLoadData = currentlyLoaded[index].reference;
                 removeRef = currentlyLoaded[index].RemoveReference();
             }
 
