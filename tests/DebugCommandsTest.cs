@@ -45,12 +45,18 @@ namespace MelraDex.Tests
             Assert.True(Loaded("Level1"));
             Run("unloadScenegroup Level1");
             Assert.False(Loaded("Level1"));
+            Assert.DoesNotContain("Level1", Run("getLoadedSceneGroups"));
 
             Run("loadScenegroup Level2");
             Assert.True(Loaded("Level2"));
             Run("loadScenegroup -e Level1");
             Assert.True(Loaded("Level1"));
             Assert.False(Loaded("Level2"));
+            Run("reloadScenes");
+            Assert.True(Loaded("Level1"));
+            Assert.Contains("Level1 (Level1 )", Run("getLoadedSceneGroups"));
+            Run("unloadAllScenes");
+            Assert.False(Loaded("Level1"));
         }
 
         [Fact]

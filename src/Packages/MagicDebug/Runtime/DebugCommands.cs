@@ -176,6 +176,7 @@ namespace Magic.Packages.Melradex.Runtime.Debug
             yield return null;
             yield return null;
 
+            ResourceManager.singleton.currentlyLoadedLevels.AddRange(levels);
             LoadScheduler.LoadScenes(levels, (scenes) =>
             {
                 onDebugSceneLoaded?.Invoke(scenes, levels);

@@ -472,6 +472,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 {
                     continue; // invalid level
                 }
+                ResourceManager.singletonNoGet.currentlyLoadedLevels.Remove(ld);
 
                 if (ld.toLoadInScenes != null)
                 {
