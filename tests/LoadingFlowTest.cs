@@ -112,6 +112,72 @@ namespace MelraDex.Tests
         }
 
         [Fact]
+        public void ALevelLoadsThroughSceneManagerDirectAndSynchronousPaths()
+        {
+            Boot();
+            var scheduler = LoadScheduler.singleton;
+            var settings = LoadingSettings.Instance;
+            try
+            {
+                foreach (var path in new[] { "sceneManagerAsync", "sceneManager", "direct", "synchronous" })
+                {
+                    settings.adressableScenes = !path.StartsWith("sceneManager");
+                    scheduler.asyncLoadScene = path == "sceneManagerAsync";
+                    scheduler.asyncPreload = path != "direct";
+                    settings.synchronousSceneLoading = scheduler.ForceNextSceneLoadingSynchronous = path == "synchronous";
+                    List<Scene> loaded = null;
+
+                    LoadScheduler.LoadScene(Level("Level1"), s => loaded = s);
+                    Assert.True(GameHost.StepUntilIdle());
+
+                    Assert.True(Assert.Single(loaded).isLoaded, path);
+                    Assert.Equal("Level1", loaded[0].name);
+                    Assert.Equal(4, PoolManager.AvailableInPool(new MagicAsset(GameHost.CrateGuid)) + PoolManager.Instances[GameHost.CrateGuid].inUse.Count);
+                    LoadScheduler.UnloadAll();
+                    Assert.True(GameHost.StepUntilIdle());
+                    Assert.False(loaded[0].IsValid(), path);
+                }
+            }
+            finally
+            {
+                settings.adressableScenes = scheduler.asyncLoadScene = scheduler.asyncPreload = true;
+                settings.synchronousSceneLoading = false;
+            }
+        }
+
+        [Fact]
+        public void UnloadAllWhileALevelLoadsWaitsForItThenRestoresTheCollisionMasks()
+        {
+            Boot();
+            Physics2D.SetLayerCollisionMask(3, 5);
+            bool unloaded = false;
+
+            LoadScheduler.LoadScene(Level("Level1"));
+            Step(() => SceneManager.GetSceneByName("Level1").IsValid());
+            LoadScheduler.UnloadAll(() => unloaded = true);
+            Step(() => unloaded);
+
+            Assert.False(SceneManager.GetSceneByName("Level1").IsValid());
+            Assert.False(PoolManager.Instances.ContainsKey(GameHost.CrateGuid));
+            Assert.Equal(5, Physics2D.GetLayerCollisionMask(3));
+            Assert.Equal(SimulationMode2D.FixedUpdate, Physics2D.simulationMode);
+        }
+
+        [Fact]
+        public void PoolsOfARoomStayWhileAnotherRoomUsesThem()
+        {
+            Boot();
+            LoadScheduler.LoadScene(Level("Level1"));
+            LoadScheduler.LoadScene(Level("Level2"));
+            Assert.True(GameHost.StepUntilIdle());
+
+            LoadScheduler.singleton.UnloadPooledFromRoomIfNotInOthers(Level("Level1"), new List<LevelDescriptor> { Level("Level2") });
+
+            Assert.True(PoolManager.Instances.ContainsKey(GameHost.CrateGuid));
+            Assert.False(PoolManager.Instances.ContainsKey(GameHost.SpawnerGuid));
+        }
+
+        [Fact]
         public void LoadAndUnloadAreNotified()
         {
             Boot();

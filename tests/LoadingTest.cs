@@ -16,6 +16,7 @@ namespace MelraDex.Tests
             LoadSchedulerNotifier.IsReady = false;
             LoadSchedulerNotifier.PrepoolingDone = false;
             LoadSchedulerNotifier.isUnloading = false;
+            LoadScheduler.shouldWaitSceneBeforeUnload = false;
             LoadingSettings.AutoCreateDefaultPools = autoCreateDefaultPools;
             Assert.True(GameHost.Boot(), "the loading system did not start");
             Assert.True(GameHost.StepUntilIdle());
