@@ -36,8 +36,6 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        internal void Stop() => done = true;
-
         internal bool Waiting => waitCoroutine != null && !waitCoroutine.done
             || waitOperation != null && !waitOperation.isDone
             || resumeAt > Time.time;
@@ -47,13 +45,10 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public event Action<AsyncOperation> completed;
 
         internal void Finish()
         {
             isDone = true;
-            completed?.Invoke(this);
         }
     }
 

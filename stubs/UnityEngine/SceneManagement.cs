@@ -33,7 +33,6 @@ namespace UnityEngine.SceneManagement
         public string path => data?.path;
         public int buildIndex => data?.buildIndex ?? -1;
         public bool isLoaded => data != null && data.isLoaded && !data.unloaded;
-        public int rootCount => data?.roots.Count ?? 0;
 
         public bool IsValid() => data != null && !data.unloaded;
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.ToArray();
@@ -72,7 +71,6 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneAt(int index) => new Scene(scenes[index]);
         public static Scene GetActiveScene() => new Scene(active);
         public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.name == name || s.path == name));
-        public static Scene GetSceneByPath(string path) => new Scene(scenes.FirstOrDefault(s => s.path == path));
         public static Scene GetSceneByBuildIndex(int index) => new Scene(scenes.FirstOrDefault(s => s.buildIndex == index));
 
         public static bool SetActiveScene(Scene scene)
@@ -154,8 +152,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene.Data);
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName).Data);
 
         internal static AsyncOperation UnloadSceneAsync(SceneData data)
         {
