@@ -57,8 +57,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => instanceId;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, null, null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Engine.Clone(original, position, rotation, null);
 

@@ -69,7 +69,6 @@ namespace UnityEngine.SceneManagement
         internal static IEnumerable<GameObject> LoadedRoots() => scenes.Where(s => s.isLoaded).SelectMany(s => s.roots).ToList();
 
         public static Scene GetSceneAt(int index) => new Scene(scenes[index]);
-        public static Scene GetActiveScene() => new Scene(active);
         public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.name == name || s.path == name));
         public static Scene GetSceneByBuildIndex(int index) => new Scene(scenes.FirstOrDefault(s => s.buildIndex == index));
 

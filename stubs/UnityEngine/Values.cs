@@ -142,7 +142,6 @@ namespace UnityEngine
     {
         None = 0,
         Escape = 27,
-        Space = 32,
         LeftShift = 304,
         JoystickButton4 = 334,
         JoystickButton6 = 336,
