@@ -79,6 +79,7 @@ namespace MelraDexExample
         static void BuildEntry()
         {
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.transform.position = new Vector3(0, 0, -10);
             camera.AddComponent<Camera>();
         }
 
@@ -92,7 +93,9 @@ namespace MelraDexExample
 
             var feedback = new GameObject("LoadDoneFeedback").AddComponent<LoadDoneFeedback>();
             feedback.feedback = feedback.gameObject.AddComponent<Image>();
-            feedback.status = feedback.gameObject.AddComponent<Text>();
+            var status = new GameObject("Status");
+            status.transform.SetParent(feedback.transform);
+            feedback.status = status.AddComponent<Text>();
 
             var menu = new GameObject("DebugMenu");
             var loader = menu.AddComponent<DebugMenuLoader>();
@@ -117,7 +120,7 @@ namespace MelraDexExample
             var spawner = new GameObject("CrateSpawner");
             spawner.transform.position = new Vector3(2, 1, 0);
             spawner.AddComponent<ObjectStaticSpawner>().toSpawn.Add(new MagicAsset(CrateGuid));
-            spawner.AddComponent<SpawnAfter>().delayMs = 0.1f;
+            spawner.AddComponent<SpawnAfter>().delayMs = 100;
         }
     }
 }

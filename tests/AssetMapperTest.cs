@@ -80,7 +80,7 @@ namespace MelraDex.Tests
             mapper.OnScan(machine);
 
             var issues = new List<string>();
-            Assert.True(mapper.OnFixContent(EResourceMapFixType.BrokenDependencies, issues));
+            Assert.True(mapper.OnFixContent(EResourceMapFixType.BrokenDependencies | EResourceMapFixType.ID_Migration, issues));
             Assert.Equal(2, issues.Count);
             Assert.Contains(issues, i => i.Contains("broken"));
             Assert.Contains(issues, i => i.Contains(MachineGuid) && i.Contains("missing"));

@@ -54,7 +54,7 @@ namespace MelraDex.Tests
             Assert.False(Loaded("Level2"));
             Run("reloadScenes");
             Assert.True(Loaded("Level1"));
-            Assert.Contains("Level1 (Level1 )", Run("getLoadedSceneGroups"));
+            Assert.Contains("Level1 (Assets/Scenes/Level1.unity )", Run("getLoadedSceneGroups"));
             Run("unloadAllScenes");
             Assert.False(Loaded("Level1"));
         }

@@ -73,7 +73,10 @@ namespace MelraDex.Tests
             GameHost.Start();
             Step(() => Object.FindObjectsOfType<LoadDoneFeedback>().Length > 0);
             var feedback = Object.FindObjectsOfType<LoadDoneFeedback>()[0];
+            var gone = new GameObject("GoneFeedback").AddComponent<LoadDoneFeedback>();
+            gone.feedback = gone.gameObject.AddComponent<Image>();
             EngineHost.Step();
+            Object.Destroy(gone.gameObject);
 
             Assert.False(LoadSchedulerNotifier.StartupDone);
             Assert.Equal(Color.red, feedback.feedback.color);
@@ -81,6 +84,7 @@ namespace MelraDex.Tests
             EngineHost.Step();
 
             Assert.Equal(Color.green, feedback.feedback.color);
+            Assert.Equal(Color.red, gone.feedback.color); // destroyed before start-up: left alone
             Assert.Equal(LoadScheduler.singleton.DebugStatus(), feedback.status.text);
             Assert.True(GameHost.StepUntilIdle());
         }

@@ -40,8 +40,11 @@ namespace MelraDex.Tests
                 // Dependencies, also one added since the load, survive a save and load of the database.
                 var database = (ISerializationCallbackReceiver)Resources.Load<LevelDatabase>("LevelDatabase");
                 world.dependencies.Add(generator);
+                generator.dependencies.Add(layout); // a layout, filled after the generators
                 database.OnBeforeSerialize();
                 database.OnAfterDeserialize();
+                Assert.Equal(new LevelDatabase.Entry[] { level1, layout }, generator.GetDependencies());
+                generator.dependencies.Remove(layout);
                 Assert.Equal(new[] { Friendly(ETypeID.Layout, LayoutGuid), Friendly(ETypeID.Room, GameHost.Level2Guid), Friendly(ETypeID.Generator, GeneratorGuid) },
                     world.GetFriendlyDependencies());
                 world.dependencies.Remove(generator);
@@ -99,6 +102,7 @@ namespace MelraDex.Tests
             Assert.Equal("Assets/Scenes/Level2.unity", descriptor.ScenePath);
 
             SceneReference reference = descriptor.SceneReference;
+            Assert.Equal("Level2", new SceneReference(GameHost.Level2Guid).SceneName);
             var task = reference.LoadSceneAsync(LoadSceneMode.Additive);
             Step(() => task.IsDone && reference.IsDone);
             Assert.Equal("Level2", reference.SceneName);

@@ -47,6 +47,27 @@ namespace MelraDex.Tests
         }
 
         [Fact]
+        public void WithoutAGameLoaderTheLoadingSystemStartsAndUnloadsAll()
+        {
+            LoadSchedulerNotifier.IsReady = false;
+            LoadingSettings.AutoCreateDefaultPools = false;
+            GameHost.Start();
+            SceneManager.sceneLoaded += (scene, mode) =>
+            {
+                if (scene.name == "Tool") LoadScheduler.singleton.loadAtStart = null;
+            };
+            Step(() => LoadSchedulerNotifier.IsReady);
+            LoadScheduler.LoadScene(Level("Level1"));
+            Assert.True(GameHost.StepUntilIdle());
+            bool unloaded = false;
+
+            LoadScheduler.UnloadAll(() => unloaded = true);
+            Step(() => unloaded);
+
+            Assert.False(PoolManager.Instances.ContainsKey(GameHost.SparkGuid));
+        }
+
+        [Fact]
         public void LevelsLoadedByDescriptorAndByNameAreRecordedAndGetTheirScene()
         {
             Boot();
@@ -209,6 +230,31 @@ namespace MelraDex.Tests
                 LoadSchedulerNotifier.OnUnloadStart -= unloadStart;
                 LoadSchedulerNotifier.OnUnloadEnd -= unloadEnd;
             }
+        }
+
+        [Fact]
+        public void LoadingPhasesTellWhenTheyStartAndComplete()
+        {
+            var calls = new List<string>();
+            System.Action toolStarted = () => calls.Add("tool"), toolCompleted = () => calls.Add("tool done"), managersStarted = () => calls.Add("managers");
+            var tool = LoadSchedulerNotifier.ToolSceneLoadingPhase;
+            tool.OnStarted += toolStarted;
+            tool.OnCompleted += toolCompleted;
+            LoadSchedulerNotifier.GlobalManagerLoadingPhase.OnStarted += managersStarted;
+            try
+            {
+                LoadSchedulerNotifier.CurrentLoadingPhase = tool;
+                LoadSchedulerNotifier.CurrentLoadingPhase = LoadSchedulerNotifier.GlobalManagerLoadingPhase;
+            }
+            finally
+            {
+                tool.OnStarted -= toolStarted;
+                tool.OnCompleted -= toolCompleted;
+                LoadSchedulerNotifier.GlobalManagerLoadingPhase.OnStarted -= managersStarted;
+            }
+
+            Assert.Equal(new[] { "tool", "tool done", "managers" }, calls);
+            Assert.True(tool.IsCompleted);
         }
 
         [Fact]

@@ -24,6 +24,16 @@ namespace MelraDex.Tests
             Assert.Equal(new[] { crate, Info(GameHost.SpawnerGuid) }, PoolingReference.GetPrepoolForScene(level1));
             Assert.Equal(new[] { crate }, PoolingReference.GetDynamicPrepoolForScene(level1));
             Assert.Equal(new[] { new MagicAsset(GameHost.CrateGuid) }, PoolingReference.GetDynamicAssetsForScene(level1));
+            var noHolder = new DynamicReferenceInstance(GameHost.SparkGuid, 5);
+            level1.toLoadDynamic.Add(noHolder);
+            try
+            {
+                Assert.Equal(new[] { new MagicAsset(GameHost.CrateGuid) }, PoolingReference.GetDynamicAssetsForScene(level1));
+            }
+            finally
+            {
+                level1.toLoadDynamic.Remove(noHolder);
+            }
             Assert.Empty(PoolingReference.GetDynamicPrepoolForScene(level1, doNotSpawnIDs: new List<int> { 1 }));
             dynamic.Category = 1;
             try
@@ -38,6 +48,8 @@ namespace MelraDex.Tests
 
             var assets = new List<MagicAsset> { new MagicAsset(GameHost.CrateGuid), new MagicAsset(GameHost.SparkGuid), new MagicAsset(GameHost.CrateGuid), new MagicAsset(GameHost.DispenserGuid) };
             Assert.Equal(new[] { crate, Info(GameHost.SparkGuid), null }, PoolingReference.GetPrepoolForAssets(assets));
+            Assert.False(new MagicAsset() == new MagicAsset(GameHost.CrateGuid));
+            Assert.Equal(new MagicAsset(), new MagicAsset());
         }
 
         [Fact]

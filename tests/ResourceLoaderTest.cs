@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Magic.Packages.MelraDex.Runtime.Loading;
 using MelraDexExample;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace MelraDex.Tests
@@ -24,6 +25,14 @@ namespace MelraDex.Tests
             Assert.True(GameHost.StepUntilIdle());
             Assert.Equal((1, 4), (calls, filled));
             Assert.Equal(ResourceLoader.ResourcesStatus.Idle, Loader.status);
+
+            ResourceManager.CurrentlyLoadingObjects.Add(crate.asset.LoadAssetAsync());
+            EngineHost.Step();
+            Assert.Equal(ResourceLoader.ResourcesStatus.Preloading, Loader.status);
+            Assert.False(Loader.IsReadyToLoad());
+            ResourceManager.CurrentlyLoadingObjects.Clear();
+            EngineHost.Step();
+            Assert.True(Loader.IsReadyToLoad());
 
             Loader.PrePool(info);
             Assert.DoesNotContain(info, ResourceManager.CurrentlyPrepooling);
@@ -53,6 +62,17 @@ namespace MelraDex.Tests
 
             Loader.PrePool(badKey);
             Assert.Empty(ResourceManager.CurrentlyPrepooling);
+
+            // A failed load is forgotten, so a later prepool loads it again.
+            Assert.False(ResourceManager.References.ContainsKey(missing.prefab.Guid));
+            var plain = EngineHost.CreatePrefab("Plain");
+            EngineHost.AddAddressable(missing.prefab.Guid, plain);
+            Loader.PrePool(missing);
+            Assert.True(GameHost.StepUntilIdle());
+            // Without a PooledObject it is not pooled, and leaves the prefab and the scene as they were.
+            Assert.True(ResourceManager.References.ContainsKey(missing.prefab.Guid));
+            Assert.True(plain.activeSelf);
+            Assert.DoesNotContain(SceneManager.GetSceneByName("Tool").GetRootGameObjects(), go => go.name == "Plain(Clone)");
         }
 
         [Fact]
@@ -71,6 +91,12 @@ namespace MelraDex.Tests
             Assert.Equal(2, ResourceManager.References[GameHost.SparkGuid].Counter);
             Assert.Contains(PoolingReference.GetPrepoolInfo(spawner), Loader.ToUnloadNextUnloadAll);
             Assert.Contains(PoolingReference.GetPrepoolInfo(crate), Loader.ToUnloadNextUnloadAll);
+
+            LoadScheduler.singleton.loadAtStart = null; // lets the Spark dependency unload too
+            int calls = 0;
+            Loader.Unload(PoolingReference.GetPrepoolInfo(spawner), () => calls++);
+            Assert.Equal(1, calls);
+            Assert.Equal(1, ResourceManager.References[GameHost.SparkGuid].Counter);
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace MelraDex.Tests
             var early = new GameObject("EarlySpawner");
             early.transform.position = new Vector3(-3, 0, 0);
             early.AddComponent<ObjectStaticSpawner>().toSpawn.Add(new MagicAsset(GameHost.CrateGuid));
-            early.AddComponent<SpawnAfter>().delayMs = 0.1f;
+            early.AddComponent<SpawnAfter>().delayMs = 100;
             float levelLoadedAt = -1;
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => levelLoadedAt = Time.time;
 
@@ -108,7 +108,7 @@ namespace MelraDex.Tests
             Step(() => levelLoadedAt >= 0);
             Step(() => PoolManager.Instances[GameHost.CrateGuid].inUse.Count == 2);
 
-            Assert.True(Time.time - levelLoadedAt >= 0.1f - 1e-4f);
+            Assert.InRange(Time.time - levelLoadedAt, 0.1f - 1e-4f, 1f);
             var positions = PoolManager.Instances[GameHost.CrateGuid].inUse.Values.Select(c => c.transform.position);
             Assert.Equal(new[] { new Vector3(-3, 0, 0), new Vector3(2, 1, 0) }, positions.OrderBy(p => p.x));
         }

@@ -113,7 +113,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 if (PoolSettings.FixedSizePool)
                 {
-                    return (ErrorPrefab(position, rotation, parent, reference), null);
+                    return (newPoolCreated ? errorPrefab : ErrorPrefab(position, rotation, parent, reference), null);
 
                 }
                 if (newPoolCreated)
@@ -169,8 +169,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             }
             catch (Exception e)
             {
-                Magic.Helpers.MagicDebug.DebugLogError(e.StackTrace);
-                //ignored
+                Magic.Helpers.MagicDebug.DebugLogError(e.ToString());
+                Release(instance);
 
             }
 
@@ -312,7 +312,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             for (int i = 0; i < instance.AllTrail.Count; i++)
             {
                 if (instance.AllTrail[i] == null)
-                    return;
+                    continue;
                 if (instance.AllTrail[i].enabled)
                 {
                     instance.AllTrail[i].Clear();
@@ -650,7 +650,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                     string name = null;
                     if (keyValuePair.Value.HaveAvailable)
                         name = keyValuePair.Value.available.Peek().name;
-                    else if (keyValuePair.Value.HaveUsed) name = keyValuePair.Value.inUse[0].name;
+                    else if (keyValuePair.Value.HaveUsed) name = keyValuePair.Value.inUse.Values.First().name;
 
                     if (PoolingReference.GetPrePoolInfo(keyValuePair.Key, out var info))
                     {

@@ -58,9 +58,9 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         private bool FixBrokenEntryContent(KeyValuePair<MagicAsset, List<MagicAsset>> entry, List<string> issues)
         {
             bool modified = false;
-            foreach (var dependency in entry.Value.Where(dependency => !dependency.RuntimeKeyIsValid()).ToList())
+            foreach (var dependency in map[entry.Key].Where(dependency => !dependency.RuntimeKeyIsValid()).ToList())
             {
-                entry.Value.Remove(dependency);
+                map[entry.Key].Remove(dependency);
                 issues.Add($"AssetMapper - " + entry.Key.ToString() + " : dependency " + dependency.ToString() + " has no valid runtime key, removed");
                 modified = true;
             }

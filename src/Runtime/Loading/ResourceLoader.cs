@@ -51,7 +51,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 status = ResourcesStatus.Prepooling;
             }
-            else if (status == ResourcesStatus.Preloading || status == ResourcesStatus.Prepooling)
+            else if (ResourceManager.CurrentlyLoadingObjects.Count == 0 && (status == ResourcesStatus.Preloading || status == ResourcesStatus.Prepooling))
             {
                 status = ResourcesStatus.Idle;
             }
@@ -259,8 +259,9 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                             PrePool(poolData, dependencies: true);
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    Debug.LogError($"Preloading - Failed to prepool the assets of {scene.name}. EXCEPTION :\n{e}");
                 }
             }
 
@@ -627,6 +628,12 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             else
             {
                 //If loading failed, remove the reference.
+                if (!assetLoaded)
+                {
+                    ResourceManager.References.Remove(guid);
+                    if (reference.prefab.asset.IsValid())
+                        reference.prefab.asset.ReleaseAsset();
+                }
                 OnPooled(reference, false);
             }
 
@@ -675,6 +682,12 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
                     prefab.SetActive(true);
                     LoadingSettings.completeLoadingData.ObjectPooled();
+                }
+                else
+                {
+                    prefab.SetActive(true);
+                    UnityEngine.Object.Destroy(go);
+                    yield break;
                 }
             }
         }
@@ -822,7 +835,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                     if (ResourceManager.References.TryGetValue(guid1, out var val))
                     {
                         PrepoolData poolData = PoolingReference.GetPrepoolInfo(m);
-                        Unload(poolData, callback, force);
+                        Unload(poolData, null, force);
                     }
                 }
             }

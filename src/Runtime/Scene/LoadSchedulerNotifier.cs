@@ -25,8 +25,9 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         public class LoadingPhase
         {
             public ELoadingPhaseID PhaseID { get; private set; }
-            public bool IsStarted { get; internal set; }
-            public bool IsCompleted { get; internal set; }
+            bool isStarted, isCompleted;
+            public bool IsStarted { get => isStarted; internal set { isStarted = value; if (value) OnStarted?.Invoke(); } }
+            public bool IsCompleted { get => isCompleted; internal set { isCompleted = value; if (value) OnCompleted?.Invoke(); } }
 
             public event Action OnStarted;
             public event Action OnCompleted;
@@ -45,6 +46,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             get => currentLoadingPhase;
             internal set
             {
+                if (currentLoadingPhase != null && currentLoadingPhase != value) currentLoadingPhase.IsCompleted = true;
                 currentLoadingPhase = value;
                 CurrentLoadingPhase.IsStarted = true;
             }

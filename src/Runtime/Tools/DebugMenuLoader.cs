@@ -44,7 +44,7 @@ public class DebugMenuLoader : MonoBehaviour
         }
         else if (instance != this)
         {
-            DestroyImmediate(this);
+            DestroyImmediate(gameObject);
         }
     }
 

@@ -21,7 +21,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 Vector3 screenPos = camera.WorldToScreenPoint(this.transform.position);
 
-                if (screenBounds.Contains(screenPos))
+                if (screenPos.z > 0 && screenBounds.Contains(screenPos))
                 {
                     this.seen = true;
                     Destroy(this.gameObject, this.destroyDelay);

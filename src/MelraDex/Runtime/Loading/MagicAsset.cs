@@ -9,8 +9,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
     public class MagicAsset
     {
         public AssetReferenceGameObject asset;
-        public UnityEngine.Object Asset => this.asset.Asset;
-        public object RuntimeKey => this.asset.RuntimeKey;
+        public UnityEngine.Object Asset => this.asset?.Asset;
+        public object RuntimeKey => this.asset?.RuntimeKey;
 
         public string AssetName
         {
@@ -24,7 +24,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             }
         }
 
-        public string Guid => this.asset.RuntimeKey.ToString();
+        public string Guid => this.asset?.RuntimeKey.ToString();
 
         public static bool operator ==(MagicAsset a, MagicAsset b)
         {
@@ -37,8 +37,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 return false;
             }
-            var aKey = a.asset.RuntimeKey as string;
-            var bKey = b.asset.RuntimeKey as string;
+            var aKey = a.asset?.RuntimeKey as string;
+            var bKey = b.asset?.RuntimeKey as string;
 
             return aKey == bKey;
         }
@@ -59,7 +59,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         public override int GetHashCode()
         {
-            return this.asset.RuntimeKey.GetHashCode();
+            return this.asset?.RuntimeKey.GetHashCode() ?? 0;
         }
         public MagicAsset()
         {
@@ -68,7 +68,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         public MagicAsset(MagicAsset reference)
         {
-            if (reference != null)
+            if (reference != null && reference.asset != null)
             {
                 this.asset = new AssetReferenceGameObject(reference.Guid);
             }
@@ -91,7 +91,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         public bool RuntimeKeyIsValid()
         {
-            return this.asset.RuntimeKeyIsValid();
+            return this.asset != null && this.asset.RuntimeKeyIsValid();
         }
     }
 }

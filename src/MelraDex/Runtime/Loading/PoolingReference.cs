@@ -48,6 +48,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
             public void Deserialize()
             {
+                this.Clear();
                 for (int i = 0; i < this.serializedContent.Count; i++)
                 {
                     MagicAsset asset = new MagicAsset(this.serializedContent[i].Guid);
@@ -147,7 +148,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         public static List<MagicAsset> GetDynamicAssetsForScene(LevelDescriptor scene)
         {
-            return scene.toLoadDynamic.SelectMany(t => t.Holder.GetDynamicReferences()).Distinct().ToList();
+            return scene.toLoadDynamic.Where(t => t != null && t.Holder != null).SelectMany(t => t.Holder.GetDynamicReferences()).Distinct().ToList();
         }
 
         public static List<PrepoolData> GetPrepoolForAssets(List<MagicAsset> assets)

@@ -52,7 +52,7 @@ namespace Magic.Packages.Melradex.Runtime.Debug
             string log = "Loaded scene groups : " + Environment.NewLine;
             foreach (LevelDescriptor l in levels)
             {
-                log += l.name + " (" + string.Join(";", l.name) + " )" + Environment.NewLine;
+                log += l.name + " (" + l.ScenePath + " )" + Environment.NewLine;
             }
             Console.Log(log, true);
         }

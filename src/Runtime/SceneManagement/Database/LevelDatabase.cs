@@ -479,7 +479,6 @@ namespace Magic.SceneManagement
 
                 foreach (Generator generator in serializedGenerators)
                 {
-                    generator.Deserialize();
                     generators[generator.Guid] = generator;
                 }
             }
@@ -490,7 +489,6 @@ namespace Magic.SceneManagement
 
                 foreach (Layout layout in serializedLayouts)
                 {
-                    layout.Deserialize();
                     layouts[layout.Guid] = layout;
                 }
             }
@@ -501,10 +499,14 @@ namespace Magic.SceneManagement
 
                 foreach (World world in serializedWorlds)
                 {
-                    world.Deserialize();
                     worlds[world.Guid] = world;
                 }
             }
+
+            // Dependencies are looked up in the collections: restore them once all are filled.
+            foreach (Generator generator in generators.Values) generator.Deserialize();
+            foreach (Layout layout in layouts.Values) layout.Deserialize();
+            foreach (World world in worlds.Values) world.Deserialize();
         }
 
         // ---
@@ -615,7 +617,10 @@ namespace Magic.SceneManagement
                             }
                         }
                     }
-                    catch (Exception) { }
+                    catch (Exception e)
+                    {
+                        Debug.LogError($"Missing dependency {assetEntry.Key}. EXCEPTION:\n{e}");
+                    }
                 }
             }
 
@@ -634,12 +639,13 @@ namespace Magic.SceneManagement
 
             public int Count => content.Count;
 
-            public object Current => content.GetEnumerator().Current;
+            IEnumerator<Entry> walker;
+            public object Current => walker?.Current;
 
             public bool IsReadOnly => false;
 
-            public bool MoveNext() => content.GetEnumerator().MoveNext();
-            public void Dispose() => content.GetEnumerator().Dispose();
+            public bool MoveNext() => (walker ??= content.GetEnumerator()).MoveNext();
+            public void Dispose() { walker?.Dispose(); walker = null; }
 
             IEnumerator IEnumerable.GetEnumerator() => content.GetEnumerator();
             IEnumerator<Entry> IEnumerable<Entry>.GetEnumerator() => content.GetEnumerator();
@@ -681,7 +687,7 @@ namespace Magic.SceneManagement
 
             public override bool Equals(object obj)
             {
-                return GetHashCode() == obj.GetHashCode();
+                return obj is Entry entry && guid == entry.guid;
             }
         }
 

@@ -7,7 +7,7 @@ namespace Magic.SceneManagement
     public class SceneReference : AssetReference
     {
         public string SceneGuid => AssetGUID;
-        public string SceneName => Asset.name;
+        public string SceneName => Asset != null ? Asset.name : LevelDatabase.TryGetRoom(SceneGuid, out Room room) ? room.Name : null;
 
         public SceneReference(string guid) : base(guid) { }
     }

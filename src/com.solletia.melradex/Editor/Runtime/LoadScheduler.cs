@@ -174,7 +174,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
             try
             {
-                toReturn = !loadAtStart.ExtendedToPrepool.ContainsCustom(data.prefab);
+                toReturn = loadAtStart == null || !loadAtStart.ExtendedToPrepool.ContainsCustom(data.prefab);
             }
             catch (Exception)
             {
@@ -199,7 +199,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         IEnumerator LoadOpenSceneDatas()
         {
-            if (!LoadingSettings.AutoCreateDefaultPools)
+            if (!LoadingSettings.AutoCreateDefaultPools && loadAtStart != null)
             {
                 yield return StartUpLoad();
             }
@@ -273,7 +273,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         public static void UnloadScene(string sceneName, Action callback = null)
         {
             var roomLD = LevelDatabase.GetRoomByName(sceneName);
-            if (roomLD.levelDescriptor == null)
+            if (roomLD == null || roomLD.levelDescriptor == null)
             {
                 Debug.LogError("No LevelDescriptor found for scene " + sceneName);
                 return;
@@ -412,7 +412,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             LoadSceneMode mode = LoadSceneMode.Additive)
         {
             var room = LevelDatabase.GetRoomByName(sceneName);
-            var scenes = new List<LevelDescriptor> { room.levelDescriptor };
+            var scenes = room == null ? null : new List<LevelDescriptor> { room.levelDescriptor };
             LoadScenes(scenes, false, Vector3.zero, callback, mode);
         }
 
@@ -432,7 +432,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         internal static void RelseasePersistentObjects(Action callback = null)
         {
-            for (int i = 0; i < singletonNoGet.loadAtStart.ExtendedToPrepool.Count; i++)
+            for (int i = 0; singletonNoGet.loadAtStart != null && i < singletonNoGet.loadAtStart.ExtendedToPrepool.Count; i++)
             {
                 PoolManager.ReleaseUsedInPoolOfAsset(singletonNoGet.loadAtStart.ExtendedToPrepool[i]);
             }
@@ -593,7 +593,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             // unload Level Descriptors no more used
             StartCoroutine(UnloadLevelDescriptorsRun(levels));
 
-            if (!skipGeneralUnload)
+            if (!skipGeneralUnload && singleton.unloadUnusedAssetsAfterUnloadingAll)
             {
                 Resources.UnloadUnusedAssets();
             }
@@ -682,7 +682,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 return;
             }
-            timeStamp = Time.unscaledTime;
+            timeStamp = Time.realtimeSinceStartup;
             SingletonMagic<MagicLibCoroutineHandler>.singleton.StartCoroutine(LoadScenesWithCallbacks(scenes, offsetScene, offset, callback, mode, spawnerIDs, doNotSpawnIDs));
         }
 
@@ -804,6 +804,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                     SceneManager.LoadScene(scene.ScenePath, mode);
                     loadedScenes.Add(SceneManager.GetSceneAt(SceneManager.sceneCount - 1));
                 }
+                LoadingSettings.completeLoadingData.SceneLoadFinished();
             }
             else
             {

@@ -19,6 +19,11 @@ public class LoadDoneFeedback : MonoBehaviour
             status.text = SingletonNoEdit<LoadScheduler>.singleton.DebugStatus();
     }
 
+    private void OnDestroy()
+    {
+        LoadSchedulerNotifier.OnStartUpDone -= StartupFeedback;
+    }
+
     void StartupFeedback()
     {
         feedback.color = Color.green;

@@ -15,6 +15,11 @@ using UnityEngine.SceneManagement;
             SceneManager.sceneLoaded += DestroyIfNeeded;
         }
 
+        private void OnDestroy()
+        {
+            SceneManager.sceneLoaded -= DestroyIfNeeded;
+        }
+
         private void DestroyIfNeeded(Scene scene, LoadSceneMode mode)
         {
             if (transform && scene.name != "Tool" && destroyWhenLoaded)

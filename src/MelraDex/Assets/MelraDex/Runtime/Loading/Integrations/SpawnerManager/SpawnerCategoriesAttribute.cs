@@ -48,7 +48,7 @@ public class SpawnAfter : MonoBehaviour
             yield return null;
         }
 
-        yield return new WaitForSeconds(delayMs);
+        yield return new WaitForSeconds(delayMs / 1000f);
 
         staticSpawner?.Spawn(0, transform.position);
     }
