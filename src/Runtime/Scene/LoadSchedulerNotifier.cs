@@ -25,9 +25,26 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         public class LoadingPhase
         {
             public ELoadingPhaseID PhaseID { get; private set; }
-            bool isStarted, isCompleted;
-            public bool IsStarted { get => isStarted; internal set { isStarted = value; if (value) OnStarted?.Invoke(); } }
-            public bool IsCompleted { get => isCompleted; internal set { isCompleted = value; if (value) OnCompleted?.Invoke(); } }
+            bool isStarted = false;
+            public bool IsStarted
+            {
+                get => isStarted;
+                internal set
+                {
+                    isStarted = value;
+                    if (value) OnStarted?.Invoke();
+                }
+            }
+            bool isCompleted = false;
+            public bool IsCompleted
+            {
+                get => isCompleted;
+                internal set
+                {
+                    isCompleted = value;
+                    if (value) OnCompleted?.Invoke();
+                }
+            }
 
             public event Action OnStarted;
             public event Action OnCompleted;
