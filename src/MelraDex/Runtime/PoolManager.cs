@@ -121,7 +121,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                     ((AssetReference)reference.asset).InstantiateAsync(position, rotation, parent).Completed +=
                         (handle) =>
                         {
-                            InstantiedRuntime(handle.Result, reference);
+                            InstantiatedRuntime(handle.Result, reference);
                         };
 
                     return (errorPrefab, null);
@@ -218,14 +218,14 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         }
 
-        private static void InstantiedRuntime(UnityEngine.GameObject spawned, MagicAsset magicA)
+        private static void InstantiatedRuntime(UnityEngine.GameObject spawned, MagicAsset reference)
         {
-            if (spawned && magicA != null)
+            if (spawned && reference != null)
             {
                 var pooled = spawned.GetComponent<PooledObject>();
                 if (pooled != null)
                 {
-                    _ = AddToPool(magicA, pooled, out var newP);
+                    _ = AddToPool(reference, pooled, out var newP);
 
                 }
 
@@ -571,8 +571,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
             if (pool.inUse.Count > 0)
             {
-                var spawndArray = pool.inUse.Values.ToArray();
-                foreach (var spawned in spawndArray)
+                var spawnedArray = pool.inUse.Values.ToArray();
+                foreach (var spawned in spawnedArray)
                 {
                     PoolManager.Release(spawned, forceDestroy:true, removeFromInUse: false);
                 }

@@ -464,7 +464,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                             if (m == reference.prefab)
                                 continue; //avoid loop
                             string guid = m.Guid;
-                            if (!ResourceManager.References.TryGetValue(guid, out var val))
+                            if (!ResourceManager.References.TryGetValue(guid, out var refCounter))
                             {
                                 PrepoolData poolDataAsset = PoolingReference.GetPrepoolInfo(m);
                                 if (poolDataAsset != null)
@@ -472,9 +472,9 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                                     PrePool(poolDataAsset, null, false, waitFor, false);
                                 }
                             }
-                            else if (val != null)
+                            else if (refCounter != null)
                             {
-                                val.AddReference();
+                                refCounter.AddReference();
                                 CheckRefillNextFrame(m);
                             }
                         }
@@ -553,15 +553,15 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             string guid = reference.prefab.Guid;
             GameObject localGo = null;
             bool assetLoaded = false;
-            if (!ResourceManager.References.TryGetValue(guid, out MagicAssetRefCounter reference0))
+            if (!ResourceManager.References.TryGetValue(guid, out MagicAssetRefCounter refCounter))
             {
-                reference0 = new MagicAssetRefCounter(reference.prefab);
-                ResourceManager.References.Add(guid, reference0);
+                refCounter = new MagicAssetRefCounter(reference.prefab);
+                ResourceManager.References.Add(guid, refCounter);
                 AsyncOperationHandle op = new AsyncOperationHandle();
                 bool errorInLoadAsync = false;
                 try
                 {
-                    op = reference0.Asset.LoadAssetAsync();
+                    op = refCounter.Asset.LoadAssetAsync();
                 }
                 catch (Exception e)
                 {
@@ -599,8 +599,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             }
             else
             {
-                reference0.AddReference();
-                localGo = reference0.Asset.Asset as GameObject;
+                refCounter.AddReference();
+                localGo = refCounter.Asset.Asset as GameObject;
                 if (LoadingSettings.Verbose)
                 {
                 }
@@ -831,8 +831,8 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 {
                     if (m == poolInfo.prefab)
                         continue; //avoid loop
-                    string guid1 = m.Guid;
-                    if (ResourceManager.References.TryGetValue(guid1, out var val))
+                    string dependencyGuid = m.Guid;
+                    if (ResourceManager.References.TryGetValue(dependencyGuid, out _))
                     {
                         PrepoolData poolData = PoolingReference.GetPrepoolInfo(m);
                         Unload(poolData, null, force);

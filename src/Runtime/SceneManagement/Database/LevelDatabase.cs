@@ -143,21 +143,21 @@ namespace Magic.SceneManagement
             switch (typeID)
             {
                 case (int)ETypeID.Room:
-                    bool newRoom = Rooms.TryGetValue(guid, out Room room);
+                    bool foundRoom = Rooms.TryGetValue(guid, out Room room);
                     entry = room;
-                    return newRoom;
+                    return foundRoom;
                 case (int)ETypeID.Layout:
-                    bool newLayout = Layouts.TryGetValue(guid, out Layout layout);
+                    bool foundLayout = Layouts.TryGetValue(guid, out Layout layout);
                     entry = layout;
-                    return newLayout;
+                    return foundLayout;
                 case (int)ETypeID.Generator:
-                    bool newGenerator = Generators.TryGetValue(guid, out Generator generator);
+                    bool foundGenerator = Generators.TryGetValue(guid, out Generator generator);
                     entry = generator;
-                    return newGenerator;
+                    return foundGenerator;
                 case (int)ETypeID.World:
-                    bool newWorld = Worlds.TryGetValue(guid, out World world);
+                    bool foundWorld = Worlds.TryGetValue(guid, out World world);
                     entry = world;
-                    return newWorld;
+                    return foundWorld;
                 default: return false;
             }
         }

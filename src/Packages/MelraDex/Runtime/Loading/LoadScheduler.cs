@@ -350,7 +350,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
             SingletonNoEdit<ResourceLoader>.singleton.CleanPrePoolingList();
             UnloadScenes(toUnload, callback);
-            RelseasePersistentObjects();
+            ReleasePersistentObjects();
         }
 
         public static void LoadScene(LevelDescriptor scene, Action<List<Scene>> callback = null,
@@ -430,7 +430,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             sc.StartLoad(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
-        internal static void RelseasePersistentObjects(Action callback = null)
+        internal static void ReleasePersistentObjects(Action callback = null)
         {
             for (int i = 0; singletonNoGet.loadAtStart != null && i < singletonNoGet.loadAtStart.ExtendedToPrepool.Count; i++)
             {
