@@ -88,8 +88,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 pool.reference = reference;
                 instances.Add(reference.Guid, pool);
 
-                var singleton = ResourceLoader.singleton;
-                _ = singleton.LoadSingle(reference, chargeInstance: false);
+                _ = ResourceLoader.singleton.LoadSingle(reference, chargeInstance: false);
 
                 newPoolCreated = true;
             }
@@ -118,7 +117,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 }
                 if (newPoolCreated)
                 {
-                    ((AssetReference)reference.asset).InstantiateAsync(position, rotation, parent).Completed +=
+                    reference.asset.InstantiateAsync(position, rotation, parent).Completed +=
                         (handle) =>
                         {
                             InstantiatedRuntime(handle.Result, reference);
@@ -132,9 +131,9 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 if (PoolingReference.GetPrePoolInfo(reference.Guid, out var prepool) && !prepool.forbidDirectSpawn)
                 {
                     if (reference.asset != null
-                        && ((AssetReference)reference.asset).Asset)
+                        && reference.asset.Asset)
                     {
-                        instance = ((UnityEngine.GameObject)UnityEngine.Object.Instantiate(((AssetReference)reference.asset).Asset, position,
+                        instance = ((UnityEngine.GameObject)UnityEngine.Object.Instantiate(reference.asset.Asset, position,
                             Quaternion.identity, parent)).GetComponent<PooledObject>();
                     }
                     else if (pool.prefab)
@@ -209,8 +208,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 pool.reference = reference;
                 instances.Add(reference.Guid, pool);
 
-                var singleton = ResourceLoader.singleton;
-                 _=singleton.LoadSingle(reference,false);
+                 _=ResourceLoader.singleton.LoadSingle(reference,false);
 
             }
 
@@ -225,7 +223,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 var pooled = spawned.GetComponent<PooledObject>();
                 if (pooled != null)
                 {
-                    _ = AddToPool(reference, pooled, out var newP);
+                    _ = AddToPool(reference, pooled, out _);
 
                 }
 
@@ -658,7 +656,7 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
                         if (string.IsNullOrEmpty(name) && info.prefab.RuntimeKeyIsValid())
                         {
-                            name = ((AssetReference)info.prefab.asset).Asset.name;
+                            name = info.prefab.asset.Asset.name;
                         }
                         else if (string.IsNullOrEmpty(name))
                         {

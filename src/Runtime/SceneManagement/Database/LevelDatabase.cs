@@ -605,10 +605,9 @@ namespace Magic.SceneManagement
 
                     try
                     {
-                        object intType = Enum.Parse(typeof(ETypeID), type);
-                        if (intType is ETypeID)
+                        if (Enum.Parse(typeof(ETypeID), type) is ETypeID typeID)
                         {
-                            switch ((ETypeID)intType)
+                            switch (typeID)
                             {
                                 case ETypeID.Room: Add(Rooms[guid]); break;
                                 case ETypeID.Generator: Add(Generators[guid]); break;

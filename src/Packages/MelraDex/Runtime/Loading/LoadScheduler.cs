@@ -59,7 +59,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         [RuntimeInitializeOnLoadMethod]
         public static async void InitToolScene()
         {
-            var verbose = LoadingSettings.Verbose;
             if (LoadingSettings.AutoLoadToolScene)
             {
                 LoadSchedulerNotifier.toolReady = false;
@@ -74,7 +73,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                     }
                 }
 
-                verbose = LoadingSettings.Verbose;
                 LoadToolScene();
                 await SetToolSceneActive(SceneManager.GetSceneByBuildIndex(LevelDatabase.ToolScene.BuildIndex));
             }
@@ -104,7 +102,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         #endregion tool scene init
         public override void Awake()
         {
-            var verbose = LoadingSettings.Verbose;
             base.Awake();
             MagicSlicer.BoostMode = true;
             LoadSchedulerNotifier.StartupDone = false;
@@ -116,7 +113,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         private void InitDone(AsyncOperationHandle<UnityEngine.AddressableAssets.ResourceLocators.IResourceLocator> obj)
         {
-            var verbose = LoadingSettings.Verbose;
             LoadSchedulerNotifier.NotifyAddressablesReady();
             MagicSlicer.ExecuteWhenPossible(WaitForToolsAndStartEvent(), 0);
         }
@@ -190,7 +186,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             LoadSchedulerNotifier.NotifyStartupDone();
             LoadSchedulerNotifier.StartupDone = true;
             
-            var verbose = LoadingSettings.Verbose;
 
             MagicSlicer.ExecuteWhenPossible(LoadOpenSceneDatas(), 0, true);
 
@@ -402,10 +397,9 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         public static void LoadScenes(LevelDescriptor scene, Vector3 offset, Action<List<Scene>> callback = null,
             LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
-            var sc = LoadScheduler.singletonNoGet;
             var scenes = new List<LevelDescriptor> { scene };
 
-            sc.StartLoad(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
+            singletonNoGet.StartLoad(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadSceneByName(string sceneName, Action<List<Scene>> callback = null,
@@ -419,15 +413,13 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         public static void LoadScenes(List<LevelDescriptor> scenes, Action<List<Scene>> callback = null,
             LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
-            var sc = LoadScheduler.singletonNoGet;
-            sc.StartLoad(scenes, false, Vector3.zero, callback, mode, spawnerIDs, doNotSpawnIDs);
+            singletonNoGet.StartLoad(scenes, false, Vector3.zero, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         public static void LoadScenes(List<LevelDescriptor> scenes, Vector3 offset, Action<List<Scene>> callback = null,
             LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
-            var sc = LoadScheduler.singletonNoGet;
-            sc.StartLoad(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
+            singletonNoGet.StartLoad(scenes, true, offset, callback, mode, spawnerIDs, doNotSpawnIDs);
         }
 
         internal static void ReleasePersistentObjects(Action callback = null)
@@ -701,14 +693,12 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 yield return null;
             }
 
-            var verbose = LoadingSettings.Verbose;
             IsLoading = true;
             LoadSchedulerNotifier.NotifyLoadingStarted();
             var loadedScenes = new List<Scene>(scenes.Count);
 
             if (asyncPreload)
             {
-                verbose = LoadingSettings.Verbose;
                 yield return LoadScenesAsync(scenes, offsetScene, offset, loadedScenes, mode, spawnerIDs, doNotSpawnIDs);
             }
             else
@@ -716,7 +706,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 yield return LoadDirect(scenes, offsetScene, offset, loadedScenes, mode);
             }
 
-            verbose = LoadingSettings.Verbose;
             yield return null;
 
             if (callback != null)
@@ -741,7 +730,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
         private IEnumerator LoadSceneAsync(LevelDescriptor scene, bool offsetScene, Vector3 offset, List<Scene> loadedScenes,
             LoadSceneMode mode = LoadSceneMode.Additive, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
-            var verbose = LoadingSettings.Verbose;
             if (scene == null)
             {
                 yield break;
@@ -763,7 +751,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             }
 
 
-            verbose = LoadingSettings.Verbose;
             var routine = DoLoadScene(loadedScenes, scene, mode);
             while (routine.MoveNext())
             {
@@ -774,7 +761,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
                 }
             }
 
-            verbose = LoadingSettings.Verbose;
         }
 
         private IEnumerator DoLoadScene(List<Scene> loadedScenes, LevelDescriptor scene, LoadSceneMode mode = LoadSceneMode.Additive)
@@ -844,7 +830,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
 
         IEnumerator StartPreLoadScene(LevelDescriptor scene, bool async = true, List<int> spawnerIDs = null, List<int> doNotSpawnIDs = null)
         {
-            var verbose = LoadingSettings.Verbose;
             LoadingSettings.completeLoadingData.PrepoolStarted();
             if (async)
             {
@@ -854,7 +839,6 @@ namespace Magic.Packages.MelraDex.Runtime.Loading
             {
                 yield return SingletonNoEdit<ResourceLoader>.singleton.PreLoadScene(scene);
             }
-            verbose = LoadingSettings.Verbose;
         }
 
         #endregion  multiple scene loading
