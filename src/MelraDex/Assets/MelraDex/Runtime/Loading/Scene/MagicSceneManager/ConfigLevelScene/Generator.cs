@@ -11,7 +11,7 @@ namespace Magic.SceneManagement
 
         internal override int GetTypeID()
         {
-            return 3;
+            return (int)LevelDatabase.ETypeID.Generator;
         }
     }
 }

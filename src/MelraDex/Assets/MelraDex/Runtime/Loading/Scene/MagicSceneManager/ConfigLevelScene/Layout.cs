@@ -11,7 +11,7 @@ namespace Magic.SceneManagement
 
         internal override int GetTypeID()
         {
-            return 2;
+            return (int)LevelDatabase.ETypeID.Layout;
         }
     }
 }

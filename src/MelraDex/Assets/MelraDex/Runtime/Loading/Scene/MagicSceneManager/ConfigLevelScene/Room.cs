@@ -174,7 +174,7 @@ namespace Magic.SceneManagement
 
         internal override int GetTypeID()
         {
-            return 1;
+            return (int)LevelDatabase.ETypeID.Room;
         }
     }
 }

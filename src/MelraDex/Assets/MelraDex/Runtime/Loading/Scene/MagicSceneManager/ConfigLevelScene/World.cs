@@ -18,7 +18,7 @@ namespace Magic.SceneManagement
 
         internal override int GetTypeID()
         {
-            return 4;
+            return (int)LevelDatabase.ETypeID.World;
         }
 
         public LevelDatabase.Entry GetEntry()
